@@ -47,3 +47,43 @@ namespace DorreNor.ReferentWS
     [GeneratedCode("System.Web.Services", "4.8.3761.0")]
     public delegate void VersionCompletedEventHandler(object sender, VersionCompletedEventArgs e);
 }
+
+namespace DorreNor.ReferentWS
+{
+    using System.Data;
+    using System.Web.Services;
+    using System.Web.Services.Protocols;
+
+    [GeneratedCode("System.Web.Services", "4.8.3761.0")]
+    [WebServiceBinding(Name = "ActeursSoap", Namespace = "http://tempuri.org/")]
+    public partial class Acteurs : SoapHttpClientProtocol
+    {
+        [SoapDocumentMethod("http://tempuri.org/InfoUniteProd_2", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public DataSet InfoUniteProd_2(string numUnite)
+        {
+            return (DataSet)this.Invoke("InfoUniteProd_2", new object[] { numUnite })[0];
+        }
+
+        [SoapDocumentMethod("http://tempuri.org/InfoActeur_2", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public DataSet InfoActeur_2(string login, string noOrdre)
+        {
+            return (DataSet)this.Invoke("InfoActeur_2", new object[] { login, noOrdre })[0];
+        }
+    }
+
+    public class HelloWorldCompletedEventArgs : System.EventArgs { }
+    public class InfoActeurCompletedEventArgs : System.EventArgs { }
+    public class InfoActeurReseauCompletedEventArgs : System.EventArgs { }
+    public class InfoActeurReseau_2CompletedEventArgs : System.EventArgs { }
+    public class InfoActeur_2CompletedEventArgs : System.EventArgs { }
+    public class InfoUniteProdCompletedEventArgs : System.EventArgs { }
+    public class InfoUniteProd_2CompletedEventArgs : System.EventArgs { }
+    public class IsAutorizedWSCompletedEventArgs : System.EventArgs { }
+    public class IsAutorizedWSGazCompletedEventArgs : System.EventArgs { }
+    public class ListeActeursCompletedEventArgs : System.EventArgs { }
+    public class ListeActeurs_2CompletedEventArgs : System.EventArgs { }
+    public class ListeOrgSaAssociesCompletedEventArgs : System.EventArgs { }
+    public class ListeUnitesProdCompletedEventArgs : System.EventArgs { }
+    public class ListeUnitesProd_2CompletedEventArgs : System.EventArgs { }
+    public class VersionCompletedEventArgs : System.EventArgs { }
+}
