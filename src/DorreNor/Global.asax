@@ -1,0 +1,1 @@
+<%@ Application Inherits="DorreNor.Global" Language="C#" %>
