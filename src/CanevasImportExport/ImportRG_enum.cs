@@ -908,7 +908,7 @@ namespace CanevasImportExport
             // The settings object supplies the source dataset that the bulk copy reads from.
             DorreNor.DorreNorSvcSettings obDataSetSettings = new DorreNor.DorreNorSvcSettings();
 
-            DorreNor.DorreNorset obResult = null;
+            DorreNor.DorreNorset obResult = new DorreNor.DorreNorset();
             obResult.Dataset = obDataSetSettings.SourceDataSet;
 
             return obResult;
