@@ -1702,7 +1702,7 @@ namespace DorreNor
                         SqlConnection.ClearPool(conn);
                     }
                 }
-                RGLockConfirmTimeOut p_conf_tmp = new RGLockConfirmTimeOut(str_filter);
+                RGLockConfirmTimeOut p_conf_tmp = new RGLockConfirmTimeOut(str_filter, settings.BirectionalConnection.ServerConnectionString, SqlCommandTimeout);
                 p_conf_tmp.ConfirmTimeOut += new ConfirmLockTimeOutHandler(confirm_timer_ConfirmTimeOut);
                 p_conf_tmp.ActivateTimer();
             }
@@ -1718,10 +1718,10 @@ namespace DorreNor
 
         void confirm_timer_ConfirmTimeOut(RGLockConfirmTimeOut sender)
         {
-            LogManager.Debug("confirm_timer_ConfirmTimeOut_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
+            LogManager.Debug("confirm_timer_ConfirmTimeOut_Begin");
             if (sender != null)
                 sender.Dispose();
-            LogManager.Debug("confirm_timer_ConfirmTimeOut_End:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
+            LogManager.Debug("confirm_timer_ConfirmTimeOut_End");
         }
 
         public ServiceStatus ConfirmLockRG(DorreNorSvcSettings settings, string str_filter, string userName, string dordevioName, out string message)

@@ -22,13 +22,18 @@ namespace DorreNor
         #region member data
         private ServiceStatus m_status = new ServiceStatus();
         private string m_str_filter = "";
+        private string m_connect_string = "";
+        private int m_command_timeout;
         #endregion member data
 
         #region Constructors
 
-        public RGLockConfirmTimeOut(string str_filter)
+        // The timer's thread has no HttpContext: the connection string and the timeout are taken on the request.
+        public RGLockConfirmTimeOut(string str_filter, string connect_string, int command_timeout)
         {
             Filter = str_filter;
+            m_connect_string = connect_string;
+            m_command_timeout = command_timeout;
         }
 
         #endregion Constructors
@@ -90,7 +95,7 @@ namespace DorreNor
                 this.m_status.ApplicationMessage = "LockTimeOut: Aucun filtre spécifié.";
                 return;
             }
-            DorreNorSvcSettings sets = new DorreNorSvcSettings(DorreNorService.DefaultSourceConnectString, DorreNorService.DefaultSourceConnectString);
+            DorreNorSvcSettings sets = new DorreNorSvcSettings(m_connect_string, m_connect_string);
 
             var conn = sets.BirectionalConnection.OpenServerDbConnetion();
 
@@ -114,7 +119,7 @@ namespace DorreNor
                 conn
             );
 
-            cmd.CommandTimeout = DorreNorService.SqlCommandTimeout;
+            cmd.CommandTimeout = m_command_timeout;
             try
             {
                 cmd.ExecuteNonQuery();
