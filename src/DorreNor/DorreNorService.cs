@@ -1702,7 +1702,7 @@ namespace DorreNor
                         SqlConnection.ClearPool(conn);
                     }
                 }
-                RGLockConfirmTimeOut p_conf_tmp = new RGLockConfirmTimeOut(str_filter, settings.BirectionalConnection.ServerConnectionString, SqlCommandTimeout);
+                RGLockConfirmTimeOut p_conf_tmp = new RGLockConfirmTimeOut(str_filter, settings.BirectionalConnection.ServerConnectionString);
                 p_conf_tmp.ConfirmTimeOut += new ConfirmLockTimeOutHandler(confirm_timer_ConfirmTimeOut);
                 p_conf_tmp.ActivateTimer();
             }
@@ -2165,7 +2165,7 @@ namespace DorreNor
         internal static string GetAppConfigValue(string key)
         {
             if (HttpContext.Current == null)
-                return "";
+                return ConfigurationManager.AppSettings[key] ?? "";
             System.Configuration.Configuration webConfig = WebConfigurationManager.OpenWebConfiguration(HttpContext.Current.Request.ApplicationPath);
             if (webConfig == null)
                 return "";

@@ -23,17 +23,15 @@ namespace DorreNor
         private ServiceStatus m_status = new ServiceStatus();
         private string m_str_filter = "";
         private string m_connect_string = "";
-        private int m_command_timeout;
         #endregion member data
 
         #region Constructors
 
-        // The timer's thread has no HttpContext: the connection string and the timeout are taken on the request.
-        public RGLockConfirmTimeOut(string str_filter, string connect_string, int command_timeout)
+        // connect_string: the server connection string that LockRG formatted with the dordevio name.
+        public RGLockConfirmTimeOut(string str_filter, string connect_string)
         {
             Filter = str_filter;
             m_connect_string = connect_string;
-            m_command_timeout = command_timeout;
         }
 
         #endregion Constructors
@@ -119,7 +117,7 @@ namespace DorreNor
                 conn
             );
 
-            cmd.CommandTimeout = m_command_timeout;
+            cmd.CommandTimeout = DorreNorService.SqlCommandTimeout;
             try
             {
                 cmd.ExecuteNonQuery();
