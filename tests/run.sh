@@ -5,6 +5,7 @@ set -uo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
 export MONO_IOMAP=all
+rm -rf .run/sqldata
 if ! ./start.sh; then tail -n 30 .run/*.log; ./start.sh stop; exit 1; fi
 trap './start.sh stop' EXIT
 dotnet build -nologo -v q tests/DorreNor.Tests/DorreNor.Tests.csproj || exit 1

@@ -78,6 +78,7 @@ namespace DorreNor
             DataType = GetDataType(data_type);
             Caption = caption;
             CompareOperator = compare_operator;
+            ConcatenationOperator = concat_operator;
             IsViewVisible = is_view_visible;
         }
 
