@@ -127,13 +127,9 @@ public sealed class TokenWriter
             case K.Real: U8(0x6D); U8(4); break;
             case K.Float: U8(0x6D); U8(8); break;
             case K.Money: U8(0x6E); U8(8); break;
-            case K.SmallMoney: U8(0x6E); U8(4); break;
-            case K.Decimal: U8(0x6A); U8(DecLen(t.P)); U8(t.P); U8(t.S); break;
+            case K.Decimal: U8(0x6A); U8(17); U8(t.P); U8(t.S); break; // SqlBulkCopy sends 17-byte values whatever the precision
             case K.DateTime: U8(0x6F); U8(8); break;
-            case K.SmallDateTime: U8(0x6F); U8(4); break;
             case K.Date: U8(0x28); break;
-            case K.DateTime2: U8(0x2A); U8(t.S > 7 ? 7 : t.S); break;
-            case K.Time: U8(0x29); U8(t.S > 7 ? 7 : t.S); break;
             case K.Guid: U8(0x24); U8(16); break;
             case K.VarBinary: case K.Binary: case K.Image:
                 U8(0xA5); U16(t.IsMax || t.Len > 8000 || t.Len == 0 ? 0xFFFF : t.Len); break;
@@ -141,7 +137,6 @@ public sealed class TokenWriter
                 U8(0xE7); U16(t.IsMax || t.Len > 4000 || t.Len <= 0 ? 0xFFFF : t.Len * 2); Raw(Collation); break;
         }
     }
-    static int DecLen(int p) => p <= 9 ? 5 : p <= 19 ? 9 : p <= 28 ? 13 : 17;
     static bool PlpOut(ST t) => t.IsMax || t.Len <= 0 || (t.IsBinary ? t.Len > 8000 : t.Len > 4000);
 
     /// <summary>Writes a CLR value (already converted by ST.ToClr) in the wire form chosen by TypeInfoOut.</summary>
@@ -158,13 +153,12 @@ public sealed class TokenWriter
             case K.Real: if (isNull) U8(0); else { U8(4); U32(BitConverter.SingleToUInt32Bits((float)v)); } break;
             case K.Float: if (isNull) U8(0); else { U8(8); U64(BitConverter.DoubleToUInt64Bits((double)v)); } break;
             case K.Money: if (isNull) U8(0); else { U8(8); long m = (long)Math.Round((decimal)v * 10000m); I32((int)(m >> 32)); U32((uint)m); } break;
-            case K.SmallMoney: if (isNull) U8(0); else { U8(4); I32((int)Math.Round((decimal)v * 10000m)); } break;
             case K.Decimal:
                 if (isNull) { U8(0); break; }
                 {
                     var d = Math.Round((decimal)v, t.S);
                     var scaled = System.Numerics.BigInteger.Parse(Math.Abs(d).ToString("F" + t.S, System.Globalization.CultureInfo.InvariantCulture).Replace(".", ""));
-                    int len = DecLen(t.P); U8(len); U8(d < 0 ? 0 : 1);
+                    int len = 17; U8(len); U8(d < 0 ? 0 : 1);
                     var mb = scaled.ToByteArray(); var outb = new byte[len - 1];
                     Array.Copy(mb, outb, Math.Min(mb.Length, outb.Length)); Raw(outb);
                 }
@@ -178,21 +172,7 @@ public sealed class TokenWriter
                     U8(8); I32(days); U32(ticks);
                 }
                 break;
-            case K.SmallDateTime:
-                if (isNull) { U8(0); break; }
-                { var d = (DateTime)v; U8(4); U16((d.Date - new DateTime(1900, 1, 1)).Days); U16((int)(d - d.Date).TotalMinutes); }
-                break;
             case K.Date: if (isNull) U8(0); else { U8(3); Days3((DateTime)v); } break;
-            case K.DateTime2: case K.Time:
-                if (isNull) { U8(0); break; }
-                {
-                    var d = (DateTime)v; int sc = Math.Min((int)t.S, 7); int tl = sc <= 2 ? 3 : sc <= 4 ? 4 : 5;
-                    long units = (d - d.Date).Ticks / (long)Math.Pow(10, 7 - sc);
-                    U8(tl + (t.K == K.DateTime2 ? 3 : 0));
-                    for (int i = 0; i < tl; i++) U8((int)(units >> (8 * i)));
-                    if (t.K == K.DateTime2) Days3(d);
-                }
-                break;
             case K.Guid: if (isNull) U8(0); else { U8(16); Raw(((Guid)v).ToByteArray()); } break;
             default:
                 {
@@ -223,30 +203,15 @@ public sealed class TokenWriter
         var ti = new TypeInfo { Tds = r.U8() };
         switch (ti.Tds)
         {
-            case 0x1F: ti.St = ST.Null; break;
-            case 0x30: ti.MaxLen = 1; ti.St = new ST(K.TinyInt); break;
-            case 0x32: ti.MaxLen = 1; ti.St = ST.Bit; break;
-            case 0x34: ti.MaxLen = 2; ti.St = ST.SmallInt; break;
-            case 0x38: ti.MaxLen = 4; ti.St = ST.Int; break;
-            case 0x7F: ti.MaxLen = 8; ti.St = ST.BigInt; break;
-            case 0x3B: ti.MaxLen = 4; ti.St = new ST(K.Real); break;
-            case 0x3E: ti.MaxLen = 8; ti.St = ST.Float; break;
-            case 0x3C: ti.MaxLen = 8; ti.St = new ST(K.Money, 0, 19, 4); break;
-            case 0x7A: ti.MaxLen = 4; ti.St = new ST(K.SmallMoney, 0, 10, 4); break;
-            case 0x3D: ti.MaxLen = 8; ti.St = ST.DateTime; break;
-            case 0x3A: ti.MaxLen = 4; ti.St = new ST(K.SmallDateTime); break;
             case 0x26: ti.MaxLen = r.U8(); ti.St = ti.MaxLen switch { 1 => new ST(K.TinyInt), 2 => ST.SmallInt, 4 => ST.Int, _ => ST.BigInt }; break;
             case 0x68: ti.MaxLen = r.U8(); ti.St = ST.Bit; break;
             case 0x6D: ti.MaxLen = r.U8(); ti.St = ti.MaxLen == 4 ? new ST(K.Real) : ST.Float; break;
             case 0x6E: ti.MaxLen = r.U8(); ti.St = new ST(K.Money, 0, 19, 4); break;
-            case 0x6F: ti.MaxLen = r.U8(); ti.St = ti.MaxLen == 4 ? new ST(K.SmallDateTime) : ST.DateTime; break;
+            case 0x6F: ti.MaxLen = r.U8(); ti.St = ST.DateTime; break;
             case 0x24: ti.MaxLen = r.U8(); ti.St = ST.Guid; break;
-            case 0x6A: case 0x6C: case 0x37: case 0x3F:
+            case 0x6A: case 0x6C:
                 ti.MaxLen = r.U8(); ti.Prec = r.U8(); ti.Scale = r.U8(); ti.St = new ST(K.Decimal, 0, ti.Prec, ti.Scale); break;
             case 0x28: ti.St = new ST(K.Date); break;
-            case 0x29: ti.Scale = r.U8(); ti.St = new ST(K.Time, 0, 16, ti.Scale); break;
-            case 0x2A: ti.Scale = r.U8(); ti.St = new ST(K.DateTime2, 0, 27, ti.Scale); break;
-            case 0x2B: ti.Scale = r.U8(); ti.St = new ST(K.DateTime2, 0, 27, ti.Scale); break;
             case 0xE7: case 0xEF: case 0xA7: case 0xAF:
                 ti.MaxLen = r.U16(); r.Bytes(5);
                 bool uni = ti.Tds is 0xE7 or 0xEF;
@@ -260,17 +225,14 @@ public sealed class TokenWriter
     }
 
     static readonly Encoding Latin1 = Encoding.Latin1;
-    public static object ReadValue(Reader r, TypeInfo ti)
+    public static object ReadValue(Reader r, TypeInfo ti, bool rpc = false)
     {
         switch (ti.Tds)
         {
-            case 0x1F: return null;
-            case 0x30: case 0x32: case 0x34: case 0x38: case 0x7F: case 0x3B: case 0x3E: case 0x3C: case 0x7A: case 0x3D: case 0x3A:
-                return Fixed(r, ti.Tds, ti.MaxLen);
             case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:
                 { int n = r.U8(); return n == 0 ? null : Fixed(r, ti.Tds, n); }
             case 0x24: { int n = r.U8(); return n == 0 ? null : new Guid(r.Bytes(16)); }
-            case 0x6A: case 0x6C: case 0x37: case 0x3F:
+            case 0x6A: case 0x6C:
                 {
                     int n = r.U8(); if (n == 0) return null;
                     int sign = r.U8(); var mag = new System.Numerics.BigInteger(r.Bytes(n - 1).Concat(new byte[] { 0 }).ToArray());
@@ -278,17 +240,6 @@ public sealed class TokenWriter
                     return sign == 1 ? d : -d;
                 }
             case 0x28: { int n = r.U8(); return n == 0 ? null : Days3(r); }
-            case 0x29: case 0x2A: case 0x2B:
-                {
-                    int n = r.U8(); if (n == 0) return null;
-                    int tl = ti.Scale <= 2 ? 3 : ti.Scale <= 4 ? 4 : 5; long units = 0;
-                    for (int i = 0; i < tl; i++) units |= (long)r.U8() << (8 * i);
-                    var time = TimeSpan.FromTicks(units * (long)Math.Pow(10, 7 - ti.Scale));
-                    if (ti.Tds == 0x29) return new DateTime(1900, 1, 1).Add(time);
-                    var d = Days3(r).Add(time);
-                    if (ti.Tds == 0x2B) { short off = (short)r.U16(); d = d.AddMinutes(off); }
-                    return d;
-                }
             case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD:
                 {
                     byte[] data;
@@ -304,8 +255,10 @@ public sealed class TokenWriter
                 }
             case 0x23: case 0x63: case 0x22:
                 {
-                    int pl = r.U8(); if (pl == 0) return null;
-                    r.Bytes(pl); r.Bytes(8); int n = (int)r.U32(); var data = r.Bytes(n);
+                    int n;
+                    if (rpc) { n = (int)r.U32(); if (n == -1) return null; } // RPC parameters carry no text pointer
+                    else { int pl = r.U8(); if (pl == 0) return null; r.Bytes(pl); r.Bytes(8); n = (int)r.U32(); }
+                    var data = r.Bytes(n);
                     return ti.Tds == 0x63 ? Encoding.Unicode.GetString(data) : ti.Tds == 0x23 ? Latin1.GetString(data) : data;
                 }
         }
@@ -316,15 +269,14 @@ public sealed class TokenWriter
     {
         switch (tds)
         {
-            case 0x30: case 0x32: case 0x34: case 0x38: case 0x7F: case 0x26: case 0x68:
+            case 0x26: case 0x68:
                 long v = n switch { 1 => r.U8(), 2 => (short)r.U16(), 4 => (int)r.U32(), _ => (long)r.U64() };
-                return tds is 0x32 or 0x68 ? v != 0 : v;
-            case 0x3B: case 0x3E: case 0x6D: return n == 4 ? BitConverter.UInt32BitsToSingle(r.U32()) : BitConverter.UInt64BitsToDouble(r.U64());
-            case 0x3C: case 0x7A: case 0x6E:
+                return tds is 0x68 ? v != 0 : v;
+            case 0x6D: return n == 4 ? BitConverter.UInt32BitsToSingle(r.U32()) : BitConverter.UInt64BitsToDouble(r.U64());
+            case 0x6E:
                 if (n == 4) return (int)r.U32() / 10000m;
                 { long hi = (int)r.U32(); long lo = r.U32(); return ((hi << 32) | lo) / 10000m; }
             default: // datetime
-                if (n == 4) { int days = r.U16(); int mins = r.U16(); return new DateTime(1900, 1, 1).AddDays(days).AddMinutes(mins); }
                 { int days = (int)r.U32(); uint t = r.U32(); return new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(t * (double)TimeSpan.TicksPerSecond / 300)); }
         }
     }
