@@ -33,15 +33,18 @@ namespace DorreNor.Tests
             Assert.Equal(new object[] { id, "MS1001", "new", false }, stored.Rows[0].ItemArray);
             Assert.DoesNotContain("NEW", (string)stored.Rows[1]["CANEVAS_REF"]);
 
-            DataTable ni1 = new DataTable("T_NIVEAU1_NI1");
-            ni1.Columns.Add("CANEVAS_ID", typeof(int));
-            ni1.Columns.Add("NI1_IDENTIFIANT", typeof(string));
-            ni1.Rows.Add(id, "EQ-BULK");
+            DataTable ni1 = Payload.Decompress(Service.Client().GetDorreNorset(new DorreNorSvcSettings(),
+                "SELECT * FROM T_NIVEAU1_NI1 WHERE CANEVAS_ID = 0", Db_, out rowsCount, out message));
+            DataRow child = ni1.NewRow();
+            child["NI1_ID"] = 880001;
+            child["CANEVAS_ID"] = id;
+            child["NI1_IDENTIFIANT"] = "EQ-BULK";
+            ni1.Rows.Add(child);
             DataSet children = new DataSet();
             children.Tables.Add(ni1);
             Service.Client().BulkCopyDataTable(children, "T_NIVEAU1_NI1", Db_, out message);
             Assert.Equal("", message);
-            Assert.Equal("EQ-BULK", Db.Scalar(Db_, "SELECT NI1_IDENTIFIANT FROM T_NIVEAU1_NI1 WHERE CANEVAS_ID = @p0", id));
+            Assert.Equal("EQ-BULK", Db.Scalar(Db_, "SELECT NI1_IDENTIFIANT FROM T_NIVEAU1_NI1 WHERE NI1_ID = 880001 AND CANEVAS_ID = @p0", id));
         }
 
         [Fact]

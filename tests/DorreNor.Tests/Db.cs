@@ -10,7 +10,7 @@ namespace DorreNor.Tests
     {
         public static string ConnectionString(string db)
         {
-            return "Data Source=127.0.0.1,14330;Initial Catalog=" + db + ";User ID=sa;Password=dorrenor;Encrypt=false";
+            return "Data Source=127.0.0.1,14330;Initial Catalog=" + db + ";User ID=sa;Password=dorrenor;Encrypt=false;Enlist=false";
         }
 
         static SqlCommand Command(SqlConnection conn, string sql, object[] args)

@@ -14,8 +14,9 @@ namespace DorreNor.Tests
         {
             int id = Db.Insert(Db_, "T_RENSEIGNEMENTS_GENERAUX_RGE", "CANEVAS_REF", "MS8001");
             int loc = Db.Insert(Db_, "T_LOCALISATION_LOC", "CANEVAS_ID", id, "LOC_LIBELLE", "Bâtiment A");
+            var ids = new System.Collections.Generic.List<object>();
             for (int i = 1; i <= 25; i++)
-                Db.Insert(Db_, "T_NIVEAU1_NI1", "CANEVAS_ID", id, "LOC_ID", loc, "NI1_IDENTIFIANT", "EQ-" + i);
+                ids.Add(Db.Insert(Db_, "T_NIVEAU1_NI1", "CANEVAS_ID", id, "LOC_ID", loc, "NI1_IDENTIFIANT", "EQ-" + i));
             ImportCanevas import = ImportCanevas.Instance;
             import.SqlFilterCondition = "rg.CANEVAS_ID = " + id;
 
@@ -39,7 +40,7 @@ namespace DorreNor.Tests
                 Assert.Equal(25, totalRowsCount);
                 var table = Payload.Decompress(bytes);
                 Assert.Equal(rowsCount, table.Rows.Count);
-                Assert.Equal(table.Rows[0]["NI1_ID"], table.Rows[0]["NI1_OLD_ID"]);
+                Assert.Equal(ids[identifiants.Count], table.Rows[0]["NI1_OLD_ID"]);
                 batches.Add(rowsCount);
                 identifiants.AddRange(table.Rows.Cast<System.Data.DataRow>().Select(r => (string)r["NI1_IDENTIFIANT"]));
                 first = false;

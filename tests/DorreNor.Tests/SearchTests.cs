@@ -40,7 +40,8 @@ namespace DorreNor.Tests
                 filter[fieldsAndValues[i]].FilterValue = fieldsAndValues[i + 1];
             if (orderBy != null)
                 filter.OrderByFields.Add(new DordevioOrderByField(orderBy, false));
-            return new DorreNorSvcSettings { SourceFilter = filter, UserFullLoginName = "dupont" };
+            DordevioFilterTable sent = new DordevioFilterTable { FilterFields = filter.FilterFields, OrderByFields = filter.OrderByFields };
+            return new DorreNorSvcSettings { SourceFilter = sent, UserFullLoginName = "dupont" };
         }
 
         static DorreNorSvcSettings Filter(string orderBy, params string[] fieldsAndValues)

@@ -12,11 +12,11 @@ namespace DorreNor.Tests
         {
             Db.Query(Db_, "DELETE FROM users; DELETE FROM UNITE_PROD_2");
             Db.Query(Db_, "INSERT INTO UNITE_PROD_2 (NUMUNITE, LIBELLE) VALUES (@p0, @p1)", "7501", "Agence Paris Nord");
-            Db.Query(Db_, "INSERT INTO users (id, login, password, name, NUMUNITE) VALUES (12, @p0, @p1, @p2, @p3)", "cmartin", "s3cret", "Claire Martin", "7501");
+            int id = Db.Insert(Db_, "users", "login", "cmartin", "password", "s3cret", "name", "Claire Martin", "NUMUNITE", "7501");
 
             DordevioSession session = new DordevioSession("cmartin", "s3cret", Db.ConnectionString(Db_));
             Assert.True(session.User.IsValidLogin);
-            Assert.Equal("12", session.User.Id);
+            Assert.Equal(id.ToString(), session.User.Id);
             Assert.Equal("Claire Martin", session.User.UserName);
 
             DordevioSession refused = new DordevioSession("cmartin", "wrong", Db.ConnectionString(Db_));
