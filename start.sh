@@ -23,7 +23,7 @@ stop
 
 dotnet build -nologo -v q "$root/src/DorreNor.csproj"
 dotnet build -nologo -v q "$root/stubs/AspNetCompat/AspNetCompat.csproj"
-[ -e "$root/stubs/SqlServer/SqlServer.csproj" ] && dotnet build -nologo -v q -c Release "$root/stubs/SqlServer/SqlServer.csproj"
+dotnet build -nologo -v q -c Release "$root/stubs/SqlServer/SqlServer.csproj"
 
 mkdir -p "$run/sqldata" "$run/nginx"
 dotnet "$root/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll" --port 14330 --data "$run/sqldata" \
