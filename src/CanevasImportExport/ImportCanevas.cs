@@ -322,13 +322,14 @@ namespace CanevasImportExport
             }
             catch (SqlException s1)
             {
-                // status is dereferenced here without a null check, unlike the earlier uses.
-                status.DbSqlException = s1;
+                if (status != null)
+                    status.DbSqlException = s1;
                 return false;
             }
             catch (Exception exc)
             {
-                status.ApplicationException = exc;
+                if (status != null)
+                    status.ApplicationException = exc;
                 return false;
             }
             finally

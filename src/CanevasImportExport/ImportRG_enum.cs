@@ -968,6 +968,11 @@ namespace CanevasImportExport
                 // gives false.
                 return false;
             }
+            finally
+            {
+                sql_comm.Dispose();
+                sql_conn.Close();
+            }
 
             return true;
         }
@@ -1088,7 +1093,7 @@ namespace CanevasImportExport
             if (string.IsNullOrEmpty(destination_name))
                 return;
 
-            this.Add(new ImportDataItem(parent_item, destination_name, src_table_expression, field_names, str_filter_condition));
+            this.Add(new ImportDataItem(parent_item, destination_name, src_table_expression, field_names, str_filter_condition) { dordevioName = dordevioName });
         }
 
         /// <summary>
