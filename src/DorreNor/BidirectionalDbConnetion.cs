@@ -24,6 +24,13 @@ namespace DorreNor
         {
         }
 
+        [OnDeserializing]
+        void OnDeserializing(StreamingContext context)
+        {
+            // Deserialisation skips the initialisers: a message without a status still gets one.
+            m_status = new ServiceStatus();
+        }
+
         public BidirectionalDbConnetion(string src_connect_string, string dest_connect_string)
         {
             ServerConnectionString = src_connect_string;
@@ -181,10 +188,10 @@ namespace DorreNor
             {
                 conn.Close();
                 adapter.Dispose();
-                conn.Dispose();
                 // Clearing the pool discards pooled connections that share this connection string,
                 // so the next open builds a fresh physical connection.
                 SqlConnection.ClearPool(conn);
+                conn.Dispose();
             }
             return ds;
         }

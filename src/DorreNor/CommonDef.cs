@@ -319,6 +319,7 @@ namespace DorreNor
             {
                 if (dataReader != null)
                     dataReader.Close();
+                db_connection.Close();
                 command.Dispose();
                 System.Data.SqlClient.SqlConnection.ClearPool(db_connection);
             }

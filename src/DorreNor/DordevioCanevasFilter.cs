@@ -130,7 +130,8 @@ namespace DorreNor
             {
                 if (String.IsNullOrEmpty(value))
                     m_user_login = "";
-                m_user_login = value;
+                else
+                    m_user_login = value;
             }
         }
         [DataMember]

@@ -161,7 +161,7 @@ namespace DorreNor
                     DateTime dateValue = DateTime.Now;
                     CultureInfo cInfo = new CultureInfo("fr-FR");
 
-                    if (DateTime.TryParse(value, cInfo, DateTimeStyles.AssumeLocal, out dateValue) == true)
+                    if (DateTime.TryParse(m_filter_value, cInfo, DateTimeStyles.AssumeLocal, out dateValue) == true)
                     {
                         switch (CompareOperator)
                         {
@@ -204,8 +204,8 @@ namespace DorreNor
                 }
                 else if (DataType == Dorrenor_type._number)
                 {
-                    value = this.NameValue.Value;
-                    // Pour filtrer sur un champ numérique, il faut envoyer l'id.
+                    // Pour filtrer sur un champ numérique, on envoie l'id choisi, sinon la valeur saisie, en littéral échappé.
+                    value = "'" + (string.IsNullOrEmpty(this.NameValue.Value) ? m_filter_value : this.NameValue.Value).Replace("'", "''") + "'";
                 }
 
                 if (m_compare_operator == DordevioCompareOperator.like)
@@ -431,7 +431,7 @@ namespace DorreNor
                                     
                                     if(vsB.Length == 2)
                                     {
-                                        filter = vsA[0] + " = " + vsB[0] + "' OR " + vsA[1] + " like '" + vsB[1].Remove(vsB[1].Length - 1).Replace("'", "''")  + "%'";
+                                        filter = vsA[0] + " = " + vsB[0] + "' OR " + vsA[1] + " like '" + vsB[1].Remove(vsB[1].Length - 1) + "%'";
                                     }
                                     else if(vsB.Length == 1)
                                     {
@@ -448,9 +448,9 @@ namespace DorreNor
 
                                 filter = "CANEVAS_ID in (select distinct canevas_id from dbo.[F_canevas_reports_ids](" + ids_ + "))";
                             }
-                            if (filter.Contains("ETAT"))
+                            if (ff.FieldName == "ETAT")
                             {
-                                filter = ff.FieldName + "='" + ff.NameValue.Name + "'";
+                                filter = ff.FieldName + "='" + ff.NameValue.Name.Replace("'", "''") + "'";
 
                             }
                             if (filter.Contains("IdentifiantEquip"))
@@ -502,6 +502,8 @@ namespace DorreNor
 
                 if (m_order_by_fields.SqlOrderByString.ToUpper().StartsWith("CANEVAS_REF"))
                 {
+                    string first_order = order_by.Split(',')[0];
+                    string further_orders = order_by.Substring(first_order.Length);
                     order_by = @"CASE 
                                     WHEN SUBSTRING(canevas_ref,1,3) = 'EDT' THEN 'EDT'
                                     WHEN SUBSTRING(canevas_ref,1,3) = 'PPB' THEN 'PPB'
@@ -512,7 +514,7 @@ namespace DorreNor
                                     WHEN SUBSTRING(canevas_ref,1,3) = 'NEW' THEN 'NEW'
                                  END";
 
-                    if (m_order_by_fields.SqlOrderByString.ToUpper().EndsWith("DESC"))
+                    if (first_order.ToUpper().EndsWith("DESC"))
                     {
                         order_by += " DESC";
                     }
@@ -527,10 +529,11 @@ namespace DorreNor
 		                                WHEN SUBSTRING(canevas_ref,1,3) = 'ESP' THEN CAST(SUBSTRING(canevas_ref,4, 9) as bigint)
 	                                END";
 
-                    if (m_order_by_fields.SqlOrderByString.ToUpper().EndsWith("DESC"))
+                    if (first_order.ToUpper().EndsWith("DESC"))
                     {
                         order_by += " DESC";
                     }
+                    order_by += further_orders;
                 }
 
                 return " ORDER BY " + order_by;

@@ -226,7 +226,7 @@ namespace DorreNor
                 //Cas specifique du rapport qui ne devait pas passer dans l'editique mais dans le dordevio
                 if (dataSetInBytes.TableName == "T_RAPPORT_RPT" && dataSetInBytes.Rows.Count > 0)
                 {
-                    if ((int?)(short?)dataSetInBytes.Rows[0]["RPT_EDITIQUE"] == 1)
+                    if ((int?)(dataSetInBytes.Rows[0]["RPT_EDITIQUE"] as short?) == 1)
                         dataSetInBytes.Rows[0]["RPT_EDITIQUE"] = -10;
                 }
 
@@ -682,7 +682,8 @@ namespace DorreNor
             LogManager.Debug("-> TerminerTraitementExport_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString() + " canevasId=" + canevasId);
             try
             {
-                long.TryParse(canevasId, out canevasIdLong);
+                if (!long.TryParse(canevasId, out canevasIdLong))
+                    canevasIdLong = -1;
                 if (canevasIdLong > -1)
                 {
                     string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
@@ -838,13 +839,19 @@ namespace DorreNor
 
                 SqlConnection dbConnection = settings.BirectionalConnection.OpenServerDbConnetion();
                 objectRD.Dataset = ds;
-                objectRD.BulkCopyRGMainData(dbConnection);
-                if (dbConnection != null)
+                try
                 {
-                    if (dbConnection.State == ConnectionState.Open)
-                        dbConnection.Close();
-                    SqlConnection.ClearPool(dbConnection);
-                    dbConnection.Dispose();
+                    objectRD.BulkCopyRGMainData(dbConnection);
+                }
+                finally
+                {
+                    if (dbConnection != null)
+                    {
+                        if (dbConnection.State == ConnectionState.Open)
+                            dbConnection.Close();
+                        SqlConnection.ClearPool(dbConnection);
+                        dbConnection.Dispose();
+                    }
                 }
             }
             catch (Exception ex)
@@ -876,13 +883,19 @@ namespace DorreNor
 
                 SqlConnection dbConnection = settings.BirectionalConnection.OpenServerDbConnetion();
                 objectRD.Dataset = ds;
-                objectRD.BulkCopyDataTable(dbConnection, dest_table_name);
-                if (dbConnection != null)
+                try
                 {
-                    if (dbConnection.State == ConnectionState.Open)
-                        dbConnection.Close();
-                    SqlConnection.ClearPool(dbConnection);
-                    dbConnection.Dispose();
+                    objectRD.BulkCopyDataTable(dbConnection, dest_table_name);
+                }
+                finally
+                {
+                    if (dbConnection != null)
+                    {
+                        if (dbConnection.State == ConnectionState.Open)
+                            dbConnection.Close();
+                        SqlConnection.ClearPool(dbConnection);
+                        dbConnection.Dispose();
+                    }
                 }
 
             }
@@ -939,7 +952,9 @@ namespace DorreNor
                 {
                     str_connet_string = DefaultListsConnectString;
                 }
-                rsl = dordevio_field.SelectionList;
+                // The list's table and field names are the service's own, found by the field's name.
+                DordevioFilterField base_field = new DordevioCanevasFilter("0", "0", dordevioName)[dordevio_field.FieldName];
+                rsl = base_field == null ? null : base_field.SelectionList;
                 if (rsl == null)
                 {
                     return nvl;
@@ -1923,6 +1938,11 @@ namespace DorreNor
             {
                 LogManager.Fatal(ex);
             }
+            finally
+            {
+                cmd.Connection.Close();
+                cmd.Dispose();
+            }
             return wrongNi1;
 
         }
@@ -1966,6 +1986,12 @@ namespace DorreNor
             {
                 LogManager.Fatal(ex);
             }
+            finally
+            {
+                if (conn != null)
+                    conn.Close();
+                cmd.Dispose();
+            }
             return rapResult;
         }
 
@@ -1986,7 +2012,15 @@ namespace DorreNor
             cmd.CommandTimeout = SqlCommandTimeout;
             cmd.CommandType = CommandType.Text;
 
-            return (string)cmd.ExecuteScalar();
+            try
+            {
+                return (string)cmd.ExecuteScalar();
+            }
+            finally
+            {
+                cmd.Connection.Close();
+                cmd.Dispose();
+            }
         }
 
         public int ReplGetMaxAllowedSyncCount()
@@ -2073,6 +2107,9 @@ namespace DorreNor
             }
             finally
             {
+                if (dr != null)
+                    dr.Close();
+                conn.Close();
                 cmd.Dispose();
                 SqlConnection.ClearPool(conn);
             }

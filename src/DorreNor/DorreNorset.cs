@@ -85,6 +85,10 @@ namespace DorreNor
                 LogManager.Debug("DorreNorset_BulkCopyDataTable_Catch:IP= table_name=" + table_name + " error=" + ex.Message);
                 return false;
             }
+            finally
+            {
+                sql_bulk.Close();
+            }
             LogManager.Debug("DorreNorset_BulkCopyDataTable_End:IP= table_name=" + table_name);
             return true;
         }
@@ -216,6 +220,10 @@ namespace DorreNor
                 LogManager.Debug("DorreNorset_BulkCopyDataTable_Catch:IP= table_name=" + table_name + " ex.Message=" + ex.Message);
                 throw new ApplicationException(ex.Message, ex);
             }
+            finally
+            {
+                sql_bulk.Close();
+            }
             LogManager.Debug("DorreNorset_BulkCopyDataTable_End:IP= table_name=" + table_name);
             return true;
         }
@@ -243,7 +251,8 @@ namespace DorreNor
 				return false;
 			}
             LogManager.Debug("DorreNorset_BulkCopyRGMainData-UpdateDatasetCanevasRef");
-			UpdateDatasetCanevasRef(conn);
+			if (!UpdateDatasetCanevasRef(conn))
+				return false;
 			//Delete and Lock other copies if exist
 			foreach (string id in ids)
 			{
@@ -258,11 +267,13 @@ namespace DorreNor
 				{
 					this.m_status.ApplicationMessage = m_status.ApplicationMessage + "\r\n" + sqlex.Message;
 					this.m_status.DbSqlException = sqlex;
+					return false;
 				}
 				catch (System.Exception ex)
 				{
 					this.m_status.ApplicationMessage = m_status.ApplicationMessage + "\r\n" + ex.Message;
 					this.m_status.ApplicationException = ex;
+					return false;
 				}
 				finally
 				{
@@ -314,7 +325,7 @@ namespace DorreNor
 
         internal bool BulkCopyRGMainData(SqlConnection conn, SqlTransaction trans, DataTable dataTable, string sqlCommandTimeout, string bulkCopyRange)
         {
-            LogManager.Debug("DorreNorset_BulkCopyRGMainData_Begin: dataTable=" + dataTable.TableName);
+            LogManager.Debug("DorreNorset_BulkCopyRGMainData_Begin: dataTable=" + (dataTable == null ? "null" : dataTable.TableName));
 			bool is_string = true;
             if (dataTable == null || dataTable.Rows == null
                 || dataTable.Rows.Count == 0)
@@ -420,7 +431,7 @@ namespace DorreNor
             }
             foreach (DataRow row in m_dataset.Tables[0].Rows)
             {
-                SetRowItemCanevasRef(row, conn);
+                if (!SetRowItemCanevasRef(row, conn)) return false;
             }
             LogManager.Debug("DorreNorset_UpdateDatasetCanevasRef_End");
             return true;
@@ -525,8 +536,9 @@ namespace DorreNor
                     result = reader.GetValue(0).ToString();
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                m_status.ApplicationMessage = ex.Message;
                 LogManager.Debug("DorreNorset_SetRowItemCanevasRef_Catch");
                 return false;
             }
@@ -537,7 +549,7 @@ namespace DorreNor
             }
             if (string.IsNullOrEmpty(result))
             {
-                result = (string)row[ref_column];
+                result = row[ref_column] as string;
                 if (string.IsNullOrEmpty(result)) result = string.Empty;
                 if (result.Contains("NEW") || string.IsNullOrEmpty(result))
                 {
@@ -601,7 +613,7 @@ namespace DorreNor
             }
             if (string.IsNullOrEmpty(result))
             {
-                result = (string)row[ref_column];
+                result = row[ref_column] as string;
                 if (string.IsNullOrEmpty(result)) result = string.Empty;
                 if (result.Contains("NEW") || string.IsNullOrEmpty(result)) 
                 {

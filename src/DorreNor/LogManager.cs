@@ -8,6 +8,7 @@ namespace DorreNor
 {
     public class LogManager
     {
+        [ThreadStatic]
         static ILog _log;
 
         public static void Debug(object message)

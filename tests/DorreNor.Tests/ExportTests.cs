@@ -110,12 +110,15 @@ namespace DorreNor.Tests
         }
 
         [Fact]
-        public void StockRefusesAWrongRowCount()
+        public void StockKeepsAReportWithoutEditiqueAndRefusesAWrongRowCount()
         {
             int id = Locked("MS9007", "alice");
             string message;
             int statut;
             Assert.True(Init(id, "alice", "REQ-7", out message, out statut), message);
+            DataTable rpt = Table("T_RAPPORT_RPT", "CANEVAS_ID", typeof(int), "RPT_EDITIQUE", typeof(short));
+            rpt.Rows.Add(id, DBNull.Value);
+            Assert.True(Stock(id, "alice", rpt, 1, out message), message);
             DataTable root = Table("T_RENSEIGNEMENTS_GENERAUX_RGE", "CANEVAS_ID", typeof(int));
             root.Rows.Add(id);
             Assert.False(Stock(id, "alice", root, 2, out message));

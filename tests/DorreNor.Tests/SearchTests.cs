@@ -117,6 +117,13 @@ namespace DorreNor.Tests
             etat.SourceFilter["ETAT"].NameValue = new NameValueItem("Terminé", "2");
             Assert.Equal(new[] { "MS20" }, View(etat));
             Assert.Equal(new[] { "EDT7", "MS100" }, View(Filter("CANEVAS_REF", "Ville", "PARIS", "CANEVAS_REF", "EDT")));
+
+            int ms100 = (int)Db.Scalar("SEARCH", "SELECT CANEVAS_ID FROM T_RENSEIGNEMENTS_GENERAUX_RGE WHERE CANEVAS_REF = 'MS100'");
+            DorreNorSvcSettings number = Filter(null);
+            number.SourceFilter.AddFilterField("CANEVAS_ID", typeof(int), "Id", ms100.ToString(), DordevioCompareOperator.equal, DordevioConcatOperator.and, false);
+            Assert.Equal(new[] { "MS100" }, View(number));
+            number.SourceFilter["CANEVAS_ID"].CompareOperator = DordevioCompareOperator.like;
+            Assert.Contains("MS100", View(number));
         }
     }
 }
