@@ -767,11 +767,10 @@ namespace CanevasImportExport
             {
                 // The root item, which has no parent, is level 0, its children are level 1, and so
                 // on. For example, a chain RGE → LOC → NI1 puts NI1 at level 2.
-                int n_nest_level = 1;
                 if (m_parent == null)
                     return 0;
                 else
-                    return n_nest_level + m_parent.NestLevel;
+                    return 1 + m_parent.NestLevel;
             }
         }
 

@@ -440,8 +440,7 @@ namespace DorreNor
                     m_login = "";
                     return;
                 }
-                string str_val = value.Trim();
-                m_login = str_val;
+                m_login = value.Trim();
             }
         }
         [DataMember]

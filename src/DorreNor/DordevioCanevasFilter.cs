@@ -225,9 +225,8 @@ namespace DorreNor
             canevas_etat_field.SelectionList.ValueFieldName = "NUMETAT";
             canevas_etat_field.SelectionList.TableName = RGE_ETAT_CANEVAS;
 
-            string current_db_name = m_dordevio_name;
             r_rbq_filter_field.SelectionList = new DordevioSelectionList();
-            r_rbq_filter_field.SelectionList.ConnectionString = string.Format(System.Web.Configuration.WebConfigurationManager.AppSettings["SourceConnectString"].ToString(), current_db_name);
+            r_rbq_filter_field.SelectionList.ConnectionString = string.Format(System.Web.Configuration.WebConfigurationManager.AppSettings["SourceConnectString"].ToString(), m_dordevio_name);
             r_rbq_filter_field.SelectionList.NameFieldName = "rbq1.rbq_libelle +' ('+ (SELECT  Stuff((SELECT N', ' + substring(mss.mss_libelle,0,charindex('-',mss.mss_libelle) -1) FROM ref_mission_mss mss inner join t_r_rubrique_mission_rbm rbm on mss.mss_id=rbm.mss_id inner join ref_rubrique_rbq rbq on rbm.rbq_id=rbq.rbq_id where rbq.rbq_niveau=1 and rbq.rbq_id=rbq1.rbq_id order by mss.mss_libelle FOR XML PATH(''),TYPE).value('text()[1]','nvarchar(max)'),1,2,N'') as libelle_missions ) +')'";
             r_rbq_filter_field.SelectionList.ValueFieldName = "rbq1.rbq_id";
             r_rbq_filter_field.SelectionList.TableName = "REF_RUBRIQUE_RBQ rbq1 where rbq1.RBQ_NIVEAU=1";

@@ -38,7 +38,7 @@ namespace DorreNor
                         LogManager.Debug("DordevioFilterField_DordevioFilterField_Begin");
 
                         string _name = string.Empty;
-                        System.Data.DataSet data = new System.Data.DataSet();
+                        System.Data.DataSet data;
 
                         aws.Url = System.Configuration.ConfigurationManager.AppSettings["ReferentWS"];
 

@@ -226,7 +226,7 @@ namespace DorreNor
                 //Cas specifique du rapport qui ne devait pas passer dans l'editique mais dans le dordevio
                 if (dataSetInBytes.TableName == "T_RAPPORT_RPT" && dataSetInBytes.Rows.Count > 0)
                 {
-                    if ((int?)(dataSetInBytes.Rows[0]["RPT_EDITIQUE"] as short?) == 1)
+                    if ((dataSetInBytes.Rows[0]["RPT_EDITIQUE"] as short?) == 1)
                         dataSetInBytes.Rows[0]["RPT_EDITIQUE"] = -10;
                 }
 
@@ -383,8 +383,7 @@ namespace DorreNor
                     if (read <= 0)
                     {
                         LogManager.Debug("ReadFullStream_End:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
-                        var zipArray = ms.ToArray();
-                        return zipArray;
+                        return ms.ToArray();
                     }
                     ms.Write(buffer, 0, read);
                 }
@@ -687,7 +686,6 @@ namespace DorreNor
                 if (canevasIdLong > -1)
                 {
                     string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-                    DorreNorset objectRD = new DorreNorset();
                     DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
                     using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
                     {
@@ -769,7 +767,7 @@ namespace DorreNor
                 DordevioCanevasFilter rcf = new DordevioCanevasFilter(settings.BirectionalConnection);
                 rcf.FilterFields = settings.SourceFilter.FilterFields;
                 settings.SourceFilter = rcf;
-                objectRD.Dataset = settings.SourceDataSet; ;
+                objectRD.Dataset = settings.SourceDataSet;
                 objectRD.Status = settings.BirectionalConnection.Status;
             }
             catch (Exception ex)
@@ -806,7 +804,7 @@ namespace DorreNor
                 rcf.FilterFields = settings.SourceFilter.FilterFields;
                 rcf.OrderByFields = settings.SourceFilter.OrderByFields;
                 settings.SourceFilter = rcf;
-                objectRD.Dataset = settings.SourceViewDataSet; ;
+                objectRD.Dataset = settings.SourceViewDataSet;
                 objectRD.Status = settings.BirectionalConnection.Status;
             }
             catch (Exception ex)
@@ -1058,7 +1056,7 @@ namespace DorreNor
                 message = ex.Message;
             }
             LogManager.Debug("-> GetDorreNorset_End:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
-            return dataTableInBytes; ;
+            return dataTableInBytes;
         }
 
         public byte[] GetDorreNorsetToImport(string canevasId, String userName, DorreNorSvcSettings settings, string str_sql_select_cmd,
@@ -1190,8 +1188,6 @@ namespace DorreNor
             LogManager.Debug("-> InitialiserSynchroIDRapports_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString() + " canevasId=" + canevasId);
 
             DorreNorset rds = new DorreNorset();
-            DataSet dataSetInCache = new DataSet();
-
 
             try
             {
@@ -1644,7 +1640,6 @@ namespace DorreNor
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.CommandText = "dbo.P_rapsosp_delete_canevas";
                 SqlParameter param = cmd.CreateParameter();
-                param = cmd.CreateParameter();
                 param.ParameterName = "canevas_id";
                 param.Direction = ParameterDirection.Input;
                 param.Value = canevasID;
@@ -1899,7 +1894,6 @@ namespace DorreNor
         //return list des anomaliees
         public List<String> CheckAnomaliePpbEdt(string canevasId, string dordevioName, string userName)
         {
-            SqlConnection conn = new SqlConnection();
             DorreNorSvcSettings settings = new DorreNorSvcSettings(DefaultSourceConnectString, DefaultSourceConnectString);
             if (settings.BirectionalConnection != null && string.IsNullOrEmpty(settings.BirectionalConnection.ServerConnectionString))
             {
@@ -1954,11 +1948,7 @@ namespace DorreNor
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.AddWithValue("@canevas_id", canevasId);
             cmd.Parameters.AddWithValue("@dordevioName", dordevioName);
-            DataTable dtNiveau1 = new DataTable();
-            DateTime timer = DateTime.Now;
             bool rapResult = false;
-
-            SqlConnection conn = new SqlConnection();
 
             DorreNorSvcSettings settings = new DorreNorSvcSettings(DefaultSourceConnectString, DefaultSourceConnectString);
             if (settings.BirectionalConnection != null && string.IsNullOrEmpty(settings.BirectionalConnection.ServerConnectionString))
@@ -1966,7 +1956,7 @@ namespace DorreNor
                 settings.BirectionalConnection.ServerConnectionString = DefaultSourceConnectString;
             }
             settings.BirectionalConnection.ServerConnectionString = string.Format(settings.BirectionalConnection.ServerConnectionString, dordevioName);
-            conn = BidirectionalDbConnetion.OpenSqlConnection(settings.BirectionalConnection.ServerConnectionString, settings.BirectionalConnection.Status);
+            SqlConnection conn = BidirectionalDbConnetion.OpenSqlConnection(settings.BirectionalConnection.ServerConnectionString, settings.BirectionalConnection.Status);
             try
             {
                 cmd.Connection = conn;
@@ -1997,7 +1987,6 @@ namespace DorreNor
 
         public string IsAlreadyImported(string canevasId, string dordevioName)
         {
-            SqlConnection conn = new SqlConnection();
             DorreNorSvcSettings settings = new DorreNorSvcSettings(DefaultSourceConnectString, DefaultSourceConnectString);
             if (settings.BirectionalConnection != null && string.IsNullOrEmpty(settings.BirectionalConnection.ServerConnectionString))
             {
@@ -2067,7 +2056,7 @@ namespace DorreNor
             DordevioCanevasFilter rcf = new DordevioCanevasFilter(settings.BirectionalConnection, true);
             rcf.FilterFields = settings.SourceFilter.FilterFields;
             settings.SourceFilter = rcf;
-            objectRD.Dataset = settings.SourceDataSet; ;
+            objectRD.Dataset = settings.SourceDataSet;
             objectRD.Status = settings.BirectionalConnection.Status;
             LogManager.Debug("-> ReplGetRgFilteredData_End:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
             return objectRD;
@@ -2181,7 +2170,7 @@ namespace DorreNor
             rcf.FilterFields = settings.SourceFilter.FilterFields;
             rcf.OrderByFields = settings.SourceFilter.OrderByFields;
             settings.SourceFilter = rcf;
-            objectRD.Dataset = settings.SourceViewDataSet; ;
+            objectRD.Dataset = settings.SourceViewDataSet;
             objectRD.Status = settings.BirectionalConnection.Status;
             LogManager.Debug("-> ReplGetRgFilteredDataView_End:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
             return objectRD;

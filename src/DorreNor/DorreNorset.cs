@@ -345,8 +345,7 @@ namespace DorreNor
                 return false;
             }
             LogManager.Debug("DorreNorset_BulkCopyRGMainData-UpdateDatasetCanevasRef: dataTable=" + dataTable.TableName);
-            bool bresult = UpdateDatasetCanevasRef(conn, trans, dataTable, sqlCommandTimeout);
-            if (bresult == false) return bresult;
+            if (!UpdateDatasetCanevasRef(conn, trans, dataTable, sqlCommandTimeout)) return false;
 
 			//Delete and Lock other copies if exist
             bool lock_delete_canevas = bool.Parse(ConfigurationManager.AppSettings["LockDeleteCanevas"]);
@@ -516,8 +515,8 @@ namespace DorreNor
             }
             DataColumn id_column = m_dataset.Tables[0].Columns[id_field_name];
             DataColumn ref_column = m_dataset.Tables[0].Columns[ref_field_name];
-            string id; string result = "";
-            id = row[id_column].ToString();
+            string id = row[id_column].ToString();
+            string result = "";
             #region data tests
             if (string.IsNullOrEmpty(id))
             {
@@ -581,8 +580,8 @@ namespace DorreNor
             }
             DataColumn id_column = dataTable.Columns[id_field_name];
             DataColumn ref_column = dataTable.Columns[ref_field_name];
-            string id; string result = "";
-            id = row[id_column].ToString();
+            string id = row[id_column].ToString();
+            string result = "";
             #region data tests
             if (string.IsNullOrEmpty(id))
             {

@@ -92,7 +92,7 @@ namespace DorreNor
                 var familleList = new List <int> ();
                 if (!String.IsNullOrEmpty(this.Famille))
                 {
-                    familleList = this.Famille.Trim().Split(',')?.Select(x => int.Parse(x))?.ToList();
+                    familleList = this.Famille.Trim().Split(',').Select(x => int.Parse(x)).ToList();
                 }
 
                 return familleList;
