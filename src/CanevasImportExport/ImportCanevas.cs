@@ -320,10 +320,10 @@ namespace CanevasImportExport
                     }
                 }
             }
-            catch (SqlException s1)
+            catch (SqlException sqlEx)
             {
                 if (status != null)
-                    status.DbSqlException = s1;
+                    status.DbSqlException = sqlEx;
                 return false;
             }
             catch (Exception exc)
@@ -383,13 +383,13 @@ namespace CanevasImportExport
             {
                 dbCommand.ExecuteNonQuery();
             }
-            catch (SqlException s1)
+            catch (SqlException sqlEx)
             {
                 if (status != null)
                 {
-                    status.DbSqlException = s1;
+                    status.DbSqlException = sqlEx;
                     status.ApplicationMessage = "Erreur lors de la suppression d'un enregistrement de canevas : " +
-                        s1.Message;
+                        sqlEx.Message;
                 }
                 return false;
             }

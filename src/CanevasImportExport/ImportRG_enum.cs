@@ -730,16 +730,16 @@ namespace CanevasImportExport
         /// Constructor to assign class members
         /// </summary>
         /// <param name="parent"></param>
-        /// <param name="destinatin_table"></param>
+        /// <param name="destination_table"></param>
         /// <param name="src_table_expression"></param>
         /// <param name="field_names"></param>
         /// <param name="filter_condition"></param>
-        public ImportDataItem(ImportDataItem parent, string destinatin_table, string src_table_expression, string field_names, string filter_condition)
+        public ImportDataItem(ImportDataItem parent, string destination_table, string src_table_expression, string field_names, string filter_condition)
         {
             m_parent = parent;
             // The constructor goes through the property setters, so the status table name and the
             // "*" default for field names are applied here too.
-            this.DestinationTableName = destinatin_table;
+            this.DestinationTableName = destination_table;
             this.SourceTableExpression = src_table_expression;
             this.FieldNames = field_names;           // Guaranied never null
             this.SqlFilterCondition = filter_condition; // Optional.

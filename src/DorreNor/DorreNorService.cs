@@ -54,22 +54,22 @@ namespace DorreNor
             LogManager.Debug("-> CheckVersion_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
             try
             {
-                string sql = string.Empty;
-                string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-                DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+                string version = string.Empty;
+                string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+                DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
                 using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
                 {
                     using (SqlCommand command = new SqlCommand(@"select VERSION from [INFOS_SYSTEM]", conn))
                     {
                         command.CommandTimeout = SqlCommandTimeout;
-                        sql = (string)command.ExecuteScalar();
+                        version = (string)command.ExecuteScalar();
                     }
                 }
 
                 //version DORDEVIO actuel
-                Version curentVersion = new Version(sql);
+                Version currentVersion = new Version(version);
 
-                if (new Version(clientVersion) < curentVersion)
+                if (new Version(clientVersion) < currentVersion)
                 {
                     msiPath = System.Configuration.ConfigurationManager.AppSettings["MsiPath"];
                     return false;
@@ -156,11 +156,11 @@ namespace DorreNor
                             throw new ApplicationException(@"Le canevas '" + canevasRef + @"' n'a pas été extrait par l'utilisateur '" + userName + @"' mais par l'utilisateur '" + extraitNom + @"'" + Environment.NewLine + @"Impossible d'exporter le canevas.");
                         }
 
-                        string message2;
+                        string traitementMessage;
                         int traitementIDServeur;
-                        if (!TraiterDemandeTraitement(dordevioName, traitementID, canevasId, requeteID, statutID, usernameTraitement, dateCreation, dateMAJ, requeteIDClient, userName, out traitementIDServeur, out message2, out statutIdServeur))
+                        if (!TraiterDemandeTraitement(dordevioName, traitementID, canevasId, requeteID, statutID, usernameTraitement, dateCreation, dateMAJ, requeteIDClient, userName, out traitementIDServeur, out traitementMessage, out statutIdServeur))
                         {
-                            throw new ApplicationException(message2);
+                            throw new ApplicationException(traitementMessage);
                         }
                     }
                     else
@@ -189,8 +189,8 @@ namespace DorreNor
         public DataSet RecuperationInformationsCanevas(string dordevioName, string canevasId)
         {
             DataSet dataSet = new DataSet();
-            string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-            DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+            string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+            DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
             using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
             {
                 using (SqlCommand cmd = new SqlCommand(@"SELECT CANEVAS_REF, RGE_FLAG_EXTRAIT, RGE_EXTRAIT_NOM, " +
@@ -219,29 +219,29 @@ namespace DorreNor
             message = string.Empty;
             try
             {
-                DataTable dataSetInBytes = DecompressBytesInDataTable(dataTableInBytes);
-                if (dataSetInBytes.Rows.Count != rowsCount)
-                    throw new ApplicationException(dataSetInBytes.TableName + @" => Rows.Count (" + dataSetInBytes.Rows.Count + @" != rowsCount (" + rowsCount + ")");
+                DataTable dataTable = DecompressBytesInDataTable(dataTableInBytes);
+                if (dataTable.Rows.Count != rowsCount)
+                    throw new ApplicationException(dataTable.TableName + @" => Rows.Count (" + dataTable.Rows.Count + @" != rowsCount (" + rowsCount + ")");
 
                 //Cas specifique du rapport qui ne devait pas passer dans l'editique mais dans le dordevio
-                if (dataSetInBytes.TableName == "T_RAPPORT_RPT" && dataSetInBytes.Rows.Count > 0)
+                if (dataTable.TableName == "T_RAPPORT_RPT" && dataTable.Rows.Count > 0)
                 {
-                    if ((dataSetInBytes.Rows[0]["RPT_EDITIQUE"] as short?) == 1)
-                        dataSetInBytes.Rows[0]["RPT_EDITIQUE"] = -10;
+                    if ((dataTable.Rows[0]["RPT_EDITIQUE"] as short?) == 1)
+                        dataTable.Rows[0]["RPT_EDITIQUE"] = -10;
                 }
 
                 DataSet dataSetOnCache = (DataSet)CacheManager.GetObject("Export-" + canevasId + "-" + userName);
                 if (dataSetOnCache != null)
                 {
-                    if (!dataSetOnCache.Tables.Contains(dataSetInBytes.TableName))
+                    if (!dataSetOnCache.Tables.Contains(dataTable.TableName))
                     {
-                        dataSetOnCache.Tables.Add(dataSetInBytes);
+                        dataSetOnCache.Tables.Add(dataTable);
                     }
                     else
                     {
-                        DataTable dataTableOnCache = dataSetOnCache.Tables[dataSetInBytes.TableName];
+                        DataTable dataTableOnCache = dataSetOnCache.Tables[dataTable.TableName];
                         dataTableOnCache.BeginLoadData();
-                        foreach (DataRow dr in dataSetInBytes.Rows)
+                        foreach (DataRow dr in dataTable.Rows)
                         {
                             dataTableOnCache.LoadDataRow(dr.ItemArray, true);
                         }
@@ -431,9 +431,9 @@ namespace DorreNor
                             nouveauCanevas = true;
                     }
 
-                    string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
+                    string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
                     DorreNorset objectRD = new DorreNorset();
-                    DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+                    DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
                     try
                     {
                         using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
@@ -498,8 +498,8 @@ namespace DorreNor
                         }
                         else
                         {
-                            string dordevioNameEdit = string.Format(DefaultEditiqueConnectString, dordevioName);
-                            object[] parametres = { canevasId, userName, canevasID, userHost, dordevioNameEdit, SqlCommandTimeout.ToString(), BulkCopyRange.ToString() };
+                            string editiqueConnectString = string.Format(DefaultEditiqueConnectString, dordevioName);
+                            object[] parametres = { canevasId, userName, canevasID, userHost, editiqueConnectString, SqlCommandTimeout.ToString(), BulkCopyRange.ToString() };
                             success = ThreadCopieBaseEditique(parametres);
                             if (!success && nouveauCanevas)
                             {
@@ -566,7 +566,7 @@ namespace DorreNor
             String userName = Convert.ToString(keysArray[1]);
             int canevasID = Convert.ToInt32(keysArray[2]);
             String hostAddress = " " + Convert.ToString(keysArray[3]);
-            string dbDordevioName = Convert.ToString(keysArray[4]);
+            string editiqueConnectString = Convert.ToString(keysArray[4]);
             string commandTimeOut = Convert.ToString(keysArray[5]);
             string bulkCopyRange = Convert.ToString(keysArray[6]);
 
@@ -580,7 +580,7 @@ namespace DorreNor
                     try
                     {
                         DorreNorset objectRD = new DorreNorset();
-                        DorreNorSvcSettings settingsEdit = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+                        DorreNorSvcSettings settingsEdit = new DorreNorSvcSettings(editiqueConnectString, editiqueConnectString);
                         using (SqlConnection connEditique = settingsEdit.BirectionalConnection.OpenServerDbConnetion())
                         {
                             try
@@ -685,8 +685,8 @@ namespace DorreNor
                     canevasIdLong = -1;
                 if (canevasIdLong > -1)
                 {
-                    string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-                    DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+                    string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+                    DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
                     using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
                     {
                         success = SupprimerTraitement(dordevioName, canevasId, requeteId, userName);
@@ -822,12 +822,12 @@ namespace DorreNor
             LogManager.Debug("-> BulkCopyRGMainData_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
             message = string.Empty;
 
-            string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
+            string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
             DorreNorset objectRD = new DorreNorset();
 
             try
             {
-                DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+                DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
 
                 if (ds == null)
                 {
@@ -867,11 +867,11 @@ namespace DorreNor
             LogManager.Debug("-> BulkCopyDataTable_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString() + " dest_table_name=" + dest_table_name);
             message = string.Empty;
 
-            string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
+            string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
             DorreNorset objectRD = new DorreNorset();
             try
             {
-                DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+                DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
 
                 if (ds == null)
                 {
@@ -1027,14 +1027,14 @@ namespace DorreNor
                     {
                         da.Fill(ds);
                     }
-                    catch (SqlException ex1)
+                    catch (SqlException sqlEx)
                     {
-                        rds.Status.DbSqlException = ex1;
+                        rds.Status.DbSqlException = sqlEx;
                         throw;
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        rds.Status.ApplicationException = ex2;
+                        rds.Status.ApplicationException = ex;
                         throw;
                     }
                     finally
@@ -1099,14 +1099,14 @@ namespace DorreNor
                             {
                                 da.Fill(dataSetInCache);
                             }
-                            catch (SqlException ex1)
+                            catch (SqlException sqlEx)
                             {
-                                rds.Status.DbSqlException = ex1;
+                                rds.Status.DbSqlException = sqlEx;
                                 throw;
                             }
-                            catch (Exception ex2)
+                            catch (Exception ex)
                             {
-                                rds.Status.ApplicationException = ex2;
+                                rds.Status.ApplicationException = ex;
                                 throw;
                             }
                             finally
@@ -1231,11 +1231,11 @@ namespace DorreNor
                     cmd.CommandTimeout = SqlCommandTimeout;
                     cmd.CommandType = CommandType.Text;
                     cmd.Parameters.AddWithValue("@CANEVAS_ID", (object)canevasID ?? DBNull.Value);
-                    DataTable dataTableInCache = new DataTable();
+                    DataTable dataTable = new DataTable();
                     SqlDataAdapter da = new SqlDataAdapter();
                     da.SelectCommand = cmd;
-                    da.Fill(dataTableInCache);
-                    foreach (DataRow dr in dataTableInCache.Rows)
+                    da.Fill(dataTable);
+                    foreach (DataRow dr in dataTable.Rows)
                     {
                         listRapportIDs.Add(dr["RPT_ID"].ToString());
                     }
@@ -1694,14 +1694,14 @@ namespace DorreNor
                             retValue.ApplicationMessage = "Impossible de " + ((flag_lock) ? "verrouiller" : "déverrouiller") + " le canevas";
                         }
                     }
-                    catch (SqlException ex1)
+                    catch (SqlException sqlEx)
                     {
-                        retValue.DbSqlException = ex1;
+                        retValue.DbSqlException = sqlEx;
                         throw;
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        retValue.ApplicationException = ex2;
+                        retValue.ApplicationException = ex;
                         throw;
                     }
                     finally
@@ -1712,9 +1712,9 @@ namespace DorreNor
                         SqlConnection.ClearPool(conn);
                     }
                 }
-                RGLockConfirmTimeOut p_conf_tmp = new RGLockConfirmTimeOut(str_filter, settings.BirectionalConnection.ServerConnectionString);
-                p_conf_tmp.ConfirmTimeOut += new ConfirmLockTimeOutHandler(confirm_timer_ConfirmTimeOut);
-                p_conf_tmp.ActivateTimer();
+                RGLockConfirmTimeOut confirmTimeOut = new RGLockConfirmTimeOut(str_filter, settings.BirectionalConnection.ServerConnectionString);
+                confirmTimeOut.ConfirmTimeOut += new ConfirmLockTimeOutHandler(confirm_timer_ConfirmTimeOut);
+                confirmTimeOut.ActivateTimer();
             }
             catch (Exception ex)
             {
@@ -1775,14 +1775,14 @@ namespace DorreNor
                             retValue.ApplicationMessage = "Impossible de confirmer le lock du canevas";
                         }
                     }
-                    catch (SqlException ex1)
+                    catch (SqlException sqlEx)
                     {
-                        retValue.DbSqlException = ex1;
+                        retValue.DbSqlException = sqlEx;
                         throw;
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        retValue.ApplicationException = ex2;
+                        retValue.ApplicationException = ex;
                         throw;
                     }
                     finally
@@ -1842,8 +1842,8 @@ namespace DorreNor
             {
                 DorreNorset dordevioDS = new DorreNorset();
 
-                string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-                DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+                string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+                DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
                 SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion();
                 retValue = dordevioDS.GetNewCanevasRef(conn, null);
                 if (conn != null)
@@ -1871,8 +1871,8 @@ namespace DorreNor
             DateTime refLastLoadDate = DateTime.MinValue;
             try
             {
-                string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-                DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+                string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+                DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
                 using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
                 {
                     using (SqlCommand command = new SqlCommand(@"select REF_LAST_LOAD_DATE from [INFOS_SYSTEM]", conn))
@@ -2304,8 +2304,8 @@ namespace DorreNor
         {
             int traitementID = -1;
             LogManager.Debug("CreerLigneTraitement_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
-            string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-            DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+            string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+            DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
             using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
             {
                 using (SqlCommand cmd = new SqlCommand(@"DECLARE @RESULT INT; SET @RESULT = -1; " +
@@ -2333,8 +2333,8 @@ namespace DorreNor
         {
             bool success = false;
             LogManager.Debug("ModifierLigneTraitement_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
-            string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-            DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+            string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+            DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
             using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
             {
                 using (SqlCommand cmd = new SqlCommand(@"DECLARE @RESULT INT; SET @RESULT = -1; " +
@@ -2362,8 +2362,8 @@ namespace DorreNor
         {
             bool success = false;
             LogManager.Debug("ModifierStatutTraitement_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
-            string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-            DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+            string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+            DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
             using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
             {
                 using (SqlCommand cmd = new SqlCommand(@"DECLARE @RESULT INT; SET @RESULT = -1; " +
@@ -2391,8 +2391,8 @@ namespace DorreNor
         {
             bool success = false;
             LogManager.Debug("SupprimerTraitement_Begin:IP=" + HttpContext.Current.Request.UserHostAddress.ToString());
-            string dbDordevioName = string.Format(DefaultSourceConnectString, dordevioName);
-            DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+            string dordevioConnectString = string.Format(DefaultSourceConnectString, dordevioName);
+            DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
             using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
             {
                 using (SqlCommand cmd = new SqlCommand(@"DECLARE @RESULT INT; SET @RESULT = -1; " +

@@ -140,14 +140,14 @@ namespace DorreNor
         /// static function GetAgenceIDByUserLogin
         /// </summary>
         /// <param name="connect_string"></param>
-        /// <param name="user_full_logion_name"></param>
-        /// <returns>codeagence of  the user referenced by suer_full_login_name par=rameter
+        /// <param name="user_full_login_name"></param>
+        /// <returns>codeagence of  the user referenced by user_full_login_name parameter
         /// else "0"
         /// </returns>
-        public static string GetAgenceIDByUserLogin(string connect_string, string user_full_logion_name)
+        public static string GetAgenceIDByUserLogin(string connect_string, string user_full_login_name)
         {
             if (String.IsNullOrEmpty(connect_string) ||
-                String.IsNullOrEmpty(user_full_logion_name))
+                String.IsNullOrEmpty(user_full_login_name))
                 return "0";
             string ret_val="0";
             string sqlSelect = "SELECT TOP 1  NUMUNITE  FROM V_UserLogin_info_qry" +
@@ -163,7 +163,7 @@ namespace DorreNor
             }
             System.Data.SqlClient.SqlCommand command =
                         new System.Data.SqlClient.SqlCommand(sqlSelect, db_connection);
-            command.Parameters.AddWithValue("@login_full_name", user_full_logion_name);
+            command.Parameters.AddWithValue("@login_full_name", user_full_login_name);
             command.CommandTimeout = DorreNorService.SqlCommandTimeout;
             System.Data.SqlClient.SqlDataReader dataReader = null;
             try

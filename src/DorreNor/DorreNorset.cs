@@ -288,15 +288,15 @@ namespace DorreNor
 
 			//update unlock other copies if locked (lock based on CANEVAS Patch ID !!!)
 			string ids_filter = GetDatasetIDsFilter(this.m_dataset,id_field_name,is_string);
-            SqlCommand command2 = new SqlCommand("UPDATE T_RENSEIGNEMENTS_GENERAUX_RGE SET RGE_FLAG_EXTRAIT= 0, "
+            SqlCommand unlock_command = new SqlCommand("UPDATE T_RENSEIGNEMENTS_GENERAUX_RGE SET RGE_FLAG_EXTRAIT= 0, "
                                                     + " RGE_EXTRAIT_NOM = NULL, "
                                                     + " RGE_FLAG_VERROU_CONFIRME= 0 "
                                                     + " WHERE(CANEVAS_ID IN(" + ids_filter + "))", conn);
-            command2.CommandTimeout = DorreNorService.SqlCommandTimeout;
+            unlock_command.CommandTimeout = DorreNorService.SqlCommandTimeout;
 			try
 			{
                 LogManager.Debug("DorreNorset_BulkCopyRGMainData-deverouillerRGcopies:IP=");
-                command2.ExecuteNonQuery();
+                unlock_command.ExecuteNonQuery();
 			}
 			catch (SqlException sqlex)
 			{
@@ -308,7 +308,7 @@ namespace DorreNor
 			}
 			finally
 			{
-                command2.Dispose();
+                unlock_command.Dispose();
                 conn.Dispose();
 			}
 
@@ -355,9 +355,9 @@ namespace DorreNor
 			foreach (string id in ids)
 			{
                 try_number = 0;
-                SqlCommand command10 = new SqlCommand("exec dbo.P_rapsosp_delete_canevas " + id, conn);
-                command10.CommandTimeout = sqlCommandTimeout != string.Empty ? Convert.ToInt32(sqlCommandTimeout) : DorreNorService.SqlCommandTimeout;
-                command10.Transaction = trans;
+                SqlCommand delete_command = new SqlCommand("exec dbo.P_rapsosp_delete_canevas " + id, conn);
+                delete_command.CommandTimeout = sqlCommandTimeout != string.Empty ? Convert.ToInt32(sqlCommandTimeout) : DorreNorService.SqlCommandTimeout;
+                delete_command.Transaction = trans;
 				try
 				{
                     while (true)
@@ -371,7 +371,7 @@ namespace DorreNor
                             LogManager.Debug("DorreNorset_BulkCopyRGMainData-SupprimerRGIdentiques_begin: dataTable=" + dataTable.TableName
                                     + " lockDeleteCanevas=" + lock_delete_canevas.ToString() + " tryNumber=" + try_number.ToString()
                                     + " trans=" + (trans==null?"null":"non null") + " id=" + id);
-                            command10.ExecuteNonQuery();
+                            delete_command.ExecuteNonQuery();
 
                             LogManager.Debug("DorreNorset_BulkCopyRGMainData-SupprimerRGIdentiques_end: dataTable=" + dataTable.TableName + " id=" + id);
 
@@ -402,7 +402,7 @@ namespace DorreNor
 				}
 				finally
 				{
-                    command10.Dispose();
+                    delete_command.Dispose();
 				}
 			}
             LogManager.Debug("DorreNorset_BulkCopyRGMainData-BulkCopyDataTable: dataTable=" + dataTable.TableName);

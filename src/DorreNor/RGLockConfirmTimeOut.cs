@@ -38,7 +38,7 @@ namespace DorreNor
 
         #region Properties
 
-        public ServiceStatus Satuts { get { return m_status; } }
+        public ServiceStatus Status { get { return m_status; } }
 
         public string Filter { get { return m_str_filter; } set { m_str_filter = value; } }
 
@@ -93,9 +93,9 @@ namespace DorreNor
                 this.m_status.ApplicationMessage = "LockTimeOut: Aucun filtre spécifié.";
                 return;
             }
-            DorreNorSvcSettings sets = new DorreNorSvcSettings(m_connect_string, m_connect_string);
+            DorreNorSvcSettings settings = new DorreNorSvcSettings(m_connect_string, m_connect_string);
 
-            var conn = sets.BirectionalConnection.OpenServerDbConnetion();
+            var conn = settings.BirectionalConnection.OpenServerDbConnetion();
 
             if (conn == null)
             {

@@ -32,8 +32,8 @@ namespace DorreNor.classes
 
             query = "SELECT ID_QUALIFICATION, ID_SPECIALISATION, ID_NIVEAU FROM V_Lien_ActeurQualification WHERE LOGIN = @LOGIN";
             List<int[]> qualifications = new List<int[]>();
-            string dbDordevioName = string.Format(DorreNorService.DefaultSourceConnectString, dordevioName);
-            DorreNorSvcSettings settings = new DorreNorSvcSettings(dbDordevioName, dbDordevioName);
+            string dordevioConnectString = string.Format(DorreNorService.DefaultSourceConnectString, dordevioName);
+            DorreNorSvcSettings settings = new DorreNorSvcSettings(dordevioConnectString, dordevioConnectString);
             using (SqlConnection conn = settings.BirectionalConnection.OpenServerDbConnetion())
             using (SqlCommand cmd = new SqlCommand(query, conn))
             {
