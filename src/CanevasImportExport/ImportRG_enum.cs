@@ -1032,8 +1032,8 @@ namespace CanevasImportExport
                 obOneTableCopier.Close();
             }
 
-            // The copied count is set only after WriteToServer succeeds. Line 910 resets it to 0
-            // at the start, so a failed copy leaves it at 0.
+            // The copied count is set only after WriteToServer succeeds. The reset at the start of
+            // BulkCopy leaves it at 0 when a copy fails.
             this.m_n_copied_rows = dsDATA_SET.Tables[0].Rows.Count;
 
             LogManager.Debug("ImportDataItem_BulkCopy_End");
@@ -1096,7 +1096,7 @@ namespace CanevasImportExport
         }
 
         /// <summary>
-        /// Effectuer la copy par le biais de SqlBulkInsert
+        /// Effectuer la copy par le biais de SqlBulkCopy
         /// </summary>
         public bool BulkCopy()
         {

@@ -8,7 +8,6 @@ using System.Runtime.Serialization;
 
 namespace DorreNor
 {
-	// Type : DorreNorset
     [DataContract]
     public class DorreNorset
     {
