@@ -7,9 +7,9 @@ namespace DorreNor.classes
         /// </summary>
         public enum SttStatut
         {
-            StatutTraitementImportEnCours = 2,
-            StatutTraitementImportTermine = 3,
-            StatutTraitementImportEnvoye = 4,
+            StatutTraitementImportEnCours = (int)CanevasImportExport.Import_statut_traitement.ENVOI_CANEVAS_EN_COURS,
+            StatutTraitementImportTermine = (int)CanevasImportExport.Import_statut_traitement.CANEVAS_RECU_SUR_SERVEUR,
+            StatutTraitementImportEnvoye = (int)CanevasImportExport.Import_statut_traitement.CANEVAS_ENREGISTRE_EN_BASE_SUR_SERVEUR,
         }
     }
 }
