@@ -1067,7 +1067,7 @@ namespace DorreNor
             rowsCount = 0;
             totalRowsCount = 0;
             DorreNorset rds = new DorreNorset();
-            DataSet dataSetInCache = new DataSet();
+            DataSet dataSet = new DataSet();
             int maxRG = WsExchangeRange;
             byte[] dataTableInBytes = null;
             try
@@ -1097,7 +1097,7 @@ namespace DorreNor
                         {
                             try
                             {
-                                da.Fill(dataSetInCache);
+                                da.Fill(dataSet);
                             }
                             catch (SqlException sqlEx)
                             {
@@ -1117,15 +1117,15 @@ namespace DorreNor
                                 SqlConnection.ClearPool(conn);
                             }
 
-                            if (dataSetInCache.Tables[0].Rows.Count > maxRG)
+                            if (dataSet.Tables[0].Rows.Count > maxRG)
                             {
-                                DataTable dataTableInCache = new DataTable(dataSetInCache.Tables[0].TableName);
-                                for (int i = 0; i < dataSetInCache.Tables[0].Columns.Count; i++)
+                                DataTable dataTableInCache = new DataTable(dataSet.Tables[0].TableName);
+                                for (int i = 0; i < dataSet.Tables[0].Columns.Count; i++)
                                 {
-                                    dataTableInCache.Columns.Add(dataSetInCache.Tables[0].Columns[i].ColumnName, dataSetInCache.Tables[0].Columns[i].DataType);
+                                    dataTableInCache.Columns.Add(dataSet.Tables[0].Columns[i].ColumnName, dataSet.Tables[0].Columns[i].DataType);
                                 }
                                 dataTableInCache.BeginLoadData();
-                                foreach (DataRow dr in dataSetInCache.Tables[0].Rows)
+                                foreach (DataRow dr in dataSet.Tables[0].Rows)
                                 {
                                     dataTableInCache.LoadDataRow(dr.ItemArray, true);
                                 }
@@ -1143,11 +1143,11 @@ namespace DorreNor
                             }
                             else
                             {
-                                rowsCount = dataSetInCache.Tables[0].Rows.Count;
+                                rowsCount = dataSet.Tables[0].Rows.Count;
                                 rowIndexStart = 0;
                                 totalRowsCount = rowsCount;
-                                dataTableInBytes = CompressDataTableInBytes(dataSetInCache.Tables[0]);
-                                rds.Dataset = dataSetInCache;
+                                dataTableInBytes = CompressDataTableInBytes(dataSet.Tables[0]);
+                                rds.Dataset = dataSet;
                             }
                         }
                     }
